@@ -1112,7 +1112,7 @@ namespace NimbusWS
             byte[] Packet = new byte[20480];
             int PacketPtr = 0;
 
-            if (ApplicationIndex >= 0 && ApplicationIndex < Global.RunningApps.GetUpperBound(0))
+            if (ApplicationIndex >= 0 && ApplicationIndex <= Global.RunningApps.GetUpperBound(0))
             {
                 if (Global.NimbusConnection.WaitForConnectionAttempt())
                 {

@@ -4,12 +4,16 @@ using System.Web;
 using System.Web.Services;
 
 using System.Net.Sockets;
+using static NimbusWS.NimbusWS;
 
 
 namespace NimbusWS
 {
     public class TCPHelper
     {
+        // A frame starts with one type byte and the Int32 payload length.
+        public const int NIMBUS_NETWORK_PACKET_HEADERSIZE_IN_BYTES = 5;
+
         /// <summary>
         /// Keeps only the newest 100 entries; callers must not hold Global.EventLogger's lock for
         /// other work, as this locks on the list itself.
@@ -336,11 +340,9 @@ namespace NimbusWS
             {
                 cDaySchedule NewSchedule = new cDaySchedule();
 
-                // Of the 23 day records only the first 9 are kept and only records 7 and up may be
-                // marked not in use; records 0-6 always read InUse = false here even when the flag
-                // is set, while the writer forces them to -1, so the two sides do not mirror each
-                // other on that flag.
-                NewSchedule.InUse = (PacketToInt16(ref Schedule, ref dataLeft) != 0 && i >= 7 ? true : false);
+                // Of the 23 day records only the first 9 are kept; the in-use flag is read as sent,
+                // so records 0-6, which the writer always marks in use, read back in use.
+                NewSchedule.InUse = (PacketToInt16(ref Schedule, ref dataLeft) != 0 ? true : false);
                 NewSchedule.Grouped = (PacketToInt16(ref Schedule, ref dataLeft) == 0 ? false : true);
                 Int32 periods = PacketToInt16(ref Schedule, ref dataLeft);
 

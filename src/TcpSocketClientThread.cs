@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Threading;
 using System.Text;
+using static NimbusWS.NimbusWS;
 
 namespace NimbusWS
 {
@@ -993,17 +994,17 @@ namespace NimbusWS
                                     nimbusAlarmEvent.EventIndex = Global.LastEventIndex;
 
                                     // A negative MaxNimbusAlarmEvents disables storing events. The
-                                    // oldest events are removed before the add, so the list can
-                                    // hold Max+1 entries. Example: Max 100 keeps 101, and Max 0
-                                    // keeps 1.
+                                    // oldest events are removed after the add, so the list holds
+                                    // at most Max entries. Example: Max 100 keeps 100, and Max 0
+                                    // keeps none.
                                     if (SocketClient.MaxNimbusAlarmEvents >= 0)
                                     {
+                                        Global.NimbusAlarmEvents.Add(nimbusAlarmEvent);
+
                                         while (Global.NimbusAlarmEvents.Count > SocketClient.MaxNimbusAlarmEvents)
                                         {
                                             Global.NimbusAlarmEvents.RemoveAt(0);
                                         }
-
-                                        Global.NimbusAlarmEvents.Add(nimbusAlarmEvent);
                                     }
                                 }
                             }

@@ -6,6 +6,7 @@ namespace NimbusWS
     using System.Web.Security;
     using System.Web.SessionState;
     using System.Web.Configuration;
+    using static global::NimbusWS.NimbusWS;
     /// <summary>
     /// Owns the one shared server connection and the static lists that all pages read.
     /// </summary>

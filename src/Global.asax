@@ -1,0 +1,1 @@
+<%@ Application Inherits="NimbusWS.Global" Language="C#" %>
