@@ -63,7 +63,7 @@ namespace NimbusWS.Tests
             update.KeepAliveInterval = 120;
             Assert.True(service.UpdateReceiver(update));
             Assert.True(service.EnableOrDisableReceiver(-1, "R-Bob", false));
-            Assert.True(service.LoadReceivers() == count + 2);
+            Assert.Equal(count + 2, service.LoadReceivers());
             read = service.GetReceiverByHandle(bob);
             Assert.Equal("Pager", read.ReceiverTypeName);
             Assert.Equal(120, read.KeepAliveInterval);
