@@ -913,8 +913,6 @@ namespace NimbusWS
             int PacketPtr = 0;
             int Result = -1;
 
-            Global.MessageHandle = -1;
-
             cReceiver Receiver = FindReceiver(ReceiverHandle, ReceiverName);
             if (Receiver != null)
             {
@@ -930,9 +928,15 @@ namespace NimbusWS
 
                 if (Global.NimbusConnection.WaitForConnectionAttempt())
                 {
-                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(130, Packet, PacketPtr, 130))
+                    // The handle is shared by all callers, so its reset, the exchange and its read
+                    // take the lock that SendToNimbusAndWaitForResponse holds for each exchange.
+                    lock (Global.NimbusConnection)
                     {
-                        Result = Global.MessageHandle;
+                        Global.MessageHandle = -1;
+                        if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(130, Packet, PacketPtr, 130))
+                        {
+                            Result = Global.MessageHandle;
+                        }
                     }
                 }
             }

@@ -111,15 +111,24 @@ namespace NimbusWS
 
 				if (sAddresses.GetLength(0)>1)
 				{
-					IPAddress [] ti=Dns.GetHostAddresses(sAddresses[1].Trim());
-					for(int iTest=0;iTest<ti.Length;iTest++)
+					// A secondary name that cannot be resolved leaves the address null, so the
+					// primary server is still used, without a secondary.
+					try
 					{
-						IPAddress testAddress=ti[iTest];
-						if (testAddress.AddressFamily==System.Net.Sockets.AddressFamily.InterNetwork) // choose IPv4 (not IPv6)
+						IPAddress [] ti=Dns.GetHostAddresses(sAddresses[1].Trim());
+						for(int iTest=0;iTest<ti.Length;iTest++)
 						{
-							SecondaryServerAddress=testAddress;
-							break;
+							IPAddress testAddress=ti[iTest];
+							if (testAddress.AddressFamily==System.Net.Sockets.AddressFamily.InterNetwork) // choose IPv4 (not IPv6)
+							{
+								SecondaryServerAddress=testAddress;
+								break;
+							}
 						}
+					}
+					catch(Exception eError)
+					{
+						TCPHelper.LogEvent("ServerAddress '"+sAddresses[1].Trim()+"' could not be resolved: "+eError.Message);
 					}
 				}
 

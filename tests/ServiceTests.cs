@@ -181,6 +181,8 @@ namespace NimbusWS.Tests
             Assert.NotEqual(first, second);
             Assert.Equal(-1, service.SendMessage(-1, "Nobody", "lost", 0));
             Assert.True(AlarmServerProcess.WaitFor(() => fixture.AlarmServer.Printed("Message " + second + " to M-Frank: Pump 3 running")));
+            int[] together = Enumerable.Range(0, 10).AsParallel().WithDegreeOfParallelism(10).Select(i => service.SendMessage(handle, "", "Tank " + i, 0)).ToArray();
+            Assert.Equal(10, together.Where(h => h > second).Distinct().Count());
             service.DeleteReceiver(handle, "");
         }
 
@@ -289,6 +291,9 @@ namespace NimbusWS.Tests
             using (new AlarmServerProcess(port))
             {
                 Assert.True(AlarmServerProcess.WaitFor(() => client.IsConnectedAndFine()));
+                client.Shutdown();
+                client = new TcpSocketClient("127.0.0.1,no-such-host.invalid", port.ToString(), 1000, 300, 3000, false, 10);
+                Assert.True(client.WaitForConnectionAttempt());
                 client.Shutdown();
             }
 
