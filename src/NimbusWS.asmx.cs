@@ -176,7 +176,7 @@ namespace NimbusWS
 
             if (Global.NimbusConnection.WaitForConnectionAttempt())
             {
-                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(230, Data, 0, 230))
+                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_REQUEST_ALL, Data, 0, TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_REQUEST_ALL))
                 {
                     return Global.Receivers.Count;
                 }
@@ -288,7 +288,7 @@ namespace NimbusWS
         [WebMethod]
         public bool EnableOrDisableReceiver(int Handle, string ReceiverName, bool EnableReceiver)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             bool bResult = false;
 
@@ -303,7 +303,7 @@ namespace NimbusWS
                 // ... and send to Nimbus
                 if (Global.NimbusConnection.WaitForConnectionAttempt())
                 {
-                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(221, Packet, PacketPtr, 221))
+                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_ENABLE_OR_DISABLE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_ENABLE_OR_DISABLE))
                     {
                         bResult = true;
                     }
@@ -316,7 +316,7 @@ namespace NimbusWS
         [WebMethod]
         public int AddReceiver(cReceiver Receiver)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             int hReceiver = -1;
             if (Receiver != null)
@@ -333,7 +333,7 @@ namespace NimbusWS
                         // .. and send to Nimbus
                         if (Global.NimbusConnection.WaitForConnectionAttempt())
                         {
-                            if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(240, Packet, PacketPtr, 240))
+                            if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_UPDATE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_UPDATE))
                             {
                                 // Lookup the new receiver in the list
                                 cReceiver r = GetReceiverByName(Receiver.ReceiverName);
@@ -353,7 +353,7 @@ namespace NimbusWS
         [WebMethod]
         public bool UpdateReceiver(cReceiver Receiver)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             bool bResult = false;
 
@@ -366,7 +366,7 @@ namespace NimbusWS
                 {
                     if (Global.NimbusConnection.WaitForConnectionAttempt())
                     {
-                        if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(240, Packet, PacketPtr, 240))
+                        if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_UPDATE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_UPDATE))
                         {
                             bResult = true;
                         }
@@ -380,7 +380,7 @@ namespace NimbusWS
         [WebMethod]
         public bool DeleteReceiver(int Handle, string ReceiverName)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             bool bResult = false;
 
@@ -395,7 +395,7 @@ namespace NimbusWS
                 // ... and send to Nimbus
                 if (Global.NimbusConnection.WaitForConnectionAttempt())
                 {
-                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(241, Packet, PacketPtr, 241))
+                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_DELETE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_DELETE))
                     {
                         bResult = true;
                     }
@@ -408,7 +408,7 @@ namespace NimbusWS
         [WebMethod]
         public int CloneReceiver(int Handle, string ReceiverName, string NewReceiverName)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             int hReceiver = -1;
 
@@ -428,7 +428,7 @@ namespace NimbusWS
                             // .. and send to Nimbus
                             if (Global.NimbusConnection.WaitForConnectionAttempt())
                             {
-                                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(240, Packet, PacketPtr, 240))
+                                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_UPDATE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_RECEIVER_UPDATE))
                                 {
                                     // Lookup the new receiver in the list
                                     cReceiver r = GetReceiverByName(NewReceiverName);
@@ -457,7 +457,7 @@ namespace NimbusWS
 
             if (Global.NimbusConnection.WaitForConnectionAttempt())
             {
-                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(200, Data, 0, 200))
+                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_PROFILE_REQUEST_ALL, Data, 0, TcpSocketClient.NETWORK_ACTIVEX_PROFILE_REQUEST_ALL))
                 {
                     return Global.Profiles.Count;
                 }
@@ -566,7 +566,7 @@ namespace NimbusWS
         [WebMethod]
         public bool EnableOrDisableProfile(int Handle, string ProfileName, bool EnableProfile)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             bool bResult = false;
 
@@ -580,7 +580,7 @@ namespace NimbusWS
 
                 if (Global.NimbusConnection.WaitForConnectionAttempt())
                 {
-                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(220, Packet, PacketPtr, 220))
+                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_PROFILE_ENABLE_OR_DISABLE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_PROFILE_ENABLE_OR_DISABLE))
                     {
                         bResult = true;
                     }
@@ -593,7 +593,7 @@ namespace NimbusWS
         [WebMethod]
         public int AddProfile(cProfile Profile)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             int hProfile = -1;
             if (Profile != null)
@@ -610,7 +610,7 @@ namespace NimbusWS
                         // .. and send to Nimbus
                         if (Global.NimbusConnection.WaitForConnectionAttempt())
                         {
-                            if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(210, Packet, PacketPtr, 210))
+                            if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_PROFILE_UPDATE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_PROFILE_UPDATE))
                             {
                                 // Lookup the new profile in the list
                                 cProfile p = GetProfileByName(Profile.ProfileName);
@@ -630,7 +630,7 @@ namespace NimbusWS
         [WebMethod]
         public bool UpdateProfile(cProfile Profile)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             bool bResult = false;
 
@@ -643,7 +643,7 @@ namespace NimbusWS
                 {
                     if (Global.NimbusConnection.WaitForConnectionAttempt())
                     {
-                        if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(210, Packet, PacketPtr, 210))
+                        if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_PROFILE_UPDATE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_PROFILE_UPDATE))
                         {
                             bResult = true;
                         }
@@ -657,7 +657,7 @@ namespace NimbusWS
         [WebMethod]
         public bool DeleteProfile(int Handle, string ProfileName)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             bool bResult = false;
 
@@ -670,7 +670,7 @@ namespace NimbusWS
 
                 if (Global.NimbusConnection.WaitForConnectionAttempt())
                 {
-                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(211, Packet, PacketPtr, 211))
+                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_PROFILE_DELETE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_PROFILE_DELETE))
                     {
                         bResult = true;
                     }
@@ -683,7 +683,7 @@ namespace NimbusWS
         [WebMethod]
         public int CloneProfile(int Handle, string ProfileName, string NewProfileName)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             int hProfile = -1;
 
@@ -703,7 +703,7 @@ namespace NimbusWS
                             // .. and send to Nimbus
                             if (Global.NimbusConnection.WaitForConnectionAttempt())
                             {
-                                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(210, Packet, PacketPtr, 210))
+                                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_PROFILE_UPDATE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_PROFILE_UPDATE))
                                 {
                                     // Lookup the new profile in the list
                                     cProfile p = GetProfileByName(NewProfileName);
@@ -730,7 +730,7 @@ namespace NimbusWS
 
             if (Global.NimbusConnection.WaitForConnectionAttempt())
             {
-                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(140, Data, 0, 140))
+                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_RECEIVERTYPES_REQUEST_ALL, Data, 0, TcpSocketClient.NETWORK_ACTIVEX_RECEIVERTYPES_REQUEST_ALL))
                 {
                     return Global.ReceiverTypes.Count;
                 }
@@ -828,7 +828,7 @@ namespace NimbusWS
 
             if (Global.NimbusConnection.WaitForConnectionAttempt())
             {
-                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(141, Data, 0, 141))
+                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_SCADASYSTEMS_REQUEST_ALL, Data, 0, TcpSocketClient.NETWORK_ACTIVEX_SCADASYSTEMS_REQUEST_ALL))
                 {
                     return Global.SCADASystems.Count;
                 }
@@ -909,7 +909,7 @@ namespace NimbusWS
         [WebMethod]
         public int SendMessage(int ReceiverHandle, string ReceiverName, string Message, int DestinationServer)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             int Result = -1;
 
@@ -933,7 +933,7 @@ namespace NimbusWS
                     lock (Global.NimbusConnection)
                     {
                         Global.MessageHandle = -1;
-                        if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(130, Packet, PacketPtr, 130))
+                        if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_TEXTMESSAGE_SUBMITMESSAGE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_TEXTMESSAGE_SUBMITMESSAGE))
                         {
                             Result = Global.MessageHandle;
                         }
@@ -951,7 +951,7 @@ namespace NimbusWS
         [WebMethod]
         public bool QueueAlarm(cAlarmEvent AlarmEvent, int DestinationServer)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             bool bResult = false;
 
@@ -985,7 +985,7 @@ namespace NimbusWS
                 // Send to Nimbus
                 if (Global.NimbusConnection.WaitForConnectionAttempt())
                 {
-                    if (Global.NimbusConnection.SendToNimbus(190, Packet, PacketPtr))
+                    if (Global.NimbusConnection.SendToNimbus(TcpSocketClient.NETWORK_ACTIVEX_SUBMIT_COMMANDENTRY, Packet, PacketPtr))
                     {
                         bResult = true;
                     }
@@ -998,7 +998,7 @@ namespace NimbusWS
         [WebMethod]
         public bool AbortAll(string UserName, int DestinationServer)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             bool bResult = false;
             // Add command identification: 'AA:' = Abort all
@@ -1012,7 +1012,7 @@ namespace NimbusWS
             // Send to Nimbus
             if (Global.NimbusConnection.WaitForConnectionAttempt())
             {
-                if (Global.NimbusConnection.SendToNimbus(190, Packet, PacketPtr))
+                if (Global.NimbusConnection.SendToNimbus(TcpSocketClient.NETWORK_ACTIVEX_SUBMIT_COMMANDENTRY, Packet, PacketPtr))
                 {
                     bResult = true;
                 }
@@ -1026,14 +1026,14 @@ namespace NimbusWS
         [WebMethod]
         public bool SubscribeForNimbusAlarmEvents(bool Enable)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
             bool Result = false;
             TCPHelper.Int16ToPacket(Enable ? -1 : 0, ref Packet, ref PacketPtr);
             Global.NimbusConnection.SubscribeForAlarmEvents = Enable;
             if (Global.NimbusConnection.WaitForConnectionAttempt())
             {
-                if (Global.NimbusConnection.SendToNimbus(250, Packet, PacketPtr))
+                if (Global.NimbusConnection.SendToNimbus(TcpSocketClient.NETWORK_ACTIVEX_ALARM_EVENT_SUBSCRIBE_OR_UNSUBSCRIBE, Packet, PacketPtr))
                 {
                     Result = true;
                 }
@@ -1076,7 +1076,7 @@ namespace NimbusWS
         [WebMethod]
         public string GetIniParameter(string Section, string Parameter, string Default, int DestinationServer)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
 
             if (Global.NimbusConnection.WaitForConnectionAttempt())
@@ -1086,7 +1086,7 @@ namespace NimbusWS
                 TCPHelper.StringToPacket(Parameter, ref Packet, ref PacketPtr);
                 TCPHelper.StringToPacket(Default, ref Packet, ref PacketPtr);
                 TCPHelper.Int32ToPacket((Int32)DestinationServer, ref Packet, ref PacketPtr);
-                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(107, Packet, PacketPtr, 107))
+                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_INIPARAMETER_REQUEST_ONE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_INIPARAMETER_REQUEST_ONE))
                 {
                     if (Section.Equals(Global.IniParameterSection, StringComparison.OrdinalIgnoreCase) && Parameter.Equals(Global.IniParameterObject, StringComparison.OrdinalIgnoreCase))
                     {
@@ -1113,7 +1113,7 @@ namespace NimbusWS
         [WebMethod]
         public bool GetRunningApp(int ApplicationIndex, int DestinationServer)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
 
             if (ApplicationIndex >= 0 && ApplicationIndex <= Global.RunningApps.GetUpperBound(0))
@@ -1123,7 +1123,7 @@ namespace NimbusWS
                     // Build packet
                     TCPHelper.Int32ToPacket((Int32)ApplicationIndex, ref Packet, ref PacketPtr);
                     TCPHelper.Int32ToPacket((Int32)DestinationServer, ref Packet, ref PacketPtr);
-                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(109, Packet, PacketPtr, 109))
+                    if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_GETRUNNINGAPPS, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_GETRUNNINGAPPS))
                     {
                         return Global.RunningApps[ApplicationIndex];
                     }
@@ -1147,7 +1147,7 @@ namespace NimbusWS
         [WebMethod]
         public bool[] GetRunningApps(int DestinationServer)
         {
-            byte[] Packet = new byte[20480];
+            byte[] Packet = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
             int PacketPtr = 0;
 
             if (Global.NimbusConnection.WaitForConnectionAttempt())
@@ -1155,7 +1155,7 @@ namespace NimbusWS
                 // Build packet
                 TCPHelper.Int32ToPacket((Int32)(-1), ref Packet, ref PacketPtr);
                 TCPHelper.Int32ToPacket((Int32)DestinationServer, ref Packet, ref PacketPtr);
-                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(109, Packet, PacketPtr, 109))
+                if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_GETRUNNINGAPPS, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_GETRUNNINGAPPS))
                 {
                     return Global.RunningApps;
                 }

@@ -366,7 +366,7 @@ namespace NimbusWS
             int iPos = 0;
             // Shared send buffer for the requests sent from here. The requests sent here use at
             // most a 16-bit flag, so its size does not affect them.
-            byte[] pPacket = new byte[20 * 1024]; // needs to be big enough for requesting all data
+            byte[] pPacket = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH]; // needs to be big enough for requesting all data
             int iPacketLengthTemp = 0;
 
             int iProtocolVersion;
