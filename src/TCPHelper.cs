@@ -294,8 +294,8 @@ namespace NimbusWS
                 }
             }
                 
-            Profile.Conditions = new string[6];
-            for (int i = 0; i < 6; i++)
+            Profile.Conditions = new string[cProfile.MAX_CONDITIONS];
+            for (int i = 0; i < cProfile.MAX_CONDITIONS; i++)
             {             
                 Profile.Conditions[i] = PacketToString(ref inBuffer, ref iPacketPosition);            
             }
@@ -318,7 +318,7 @@ namespace NimbusWS
 
             // Exactly 64 system flags are always on the wire; the index of each non-zero flag is
             // stored.
-            for (int i = 0; i < 64; i++)
+            for (int i = 0; i < cProfile.MAX_SYSTEMTYPES; i++)
             {
                 if (PacketToInt16(ref inBuffer, ref iPacketPosition) != 0)                
                     Profile.System.Add(i);                
@@ -336,7 +336,7 @@ namespace NimbusWS
 
             Profile.DaySchedule = new List<cDaySchedule>();
 
-            for (int i = 0; i < 23; i++)
+            for (int i = 0; i < TcpSocketClient.MAX_SPECIALDAYS_INCL_WEEKDAYS; i++)
             {
                 cDaySchedule NewSchedule = new cDaySchedule();
 
@@ -390,8 +390,8 @@ namespace NimbusWS
 
             int i;
             
-            Receiver.Setting = new string[4];
-            for (i = 0; i < 4; i++)
+            Receiver.Setting = new string[cReceiver.MAX_RECEIVERSETTINGS];
+            for (i = 0; i < cReceiver.MAX_RECEIVERSETTINGS; i++)
                 Receiver.Setting[i] = PacketToString(ref inBuffer, ref iPacketPosition);
         }
 
@@ -448,14 +448,14 @@ namespace NimbusWS
                 int i;
                 // Always writes exactly 4 settings, null ones and missing ones as empty strings,
                 // so the reader's fixed count of 4 stays aligned.
-                for (i = 0; i < 4 && i < Receiver.Setting.GetLength(0); i++)
+                for (i = 0; i < cReceiver.MAX_RECEIVERSETTINGS && i < Receiver.Setting.GetLength(0); i++)
                 {
                     if( Receiver.Setting[i] != null)
                         StringToPacket(Receiver.Setting[i], ref SendBuffer, ref iPacketPosition);
                     else
                         StringToPacket(""   , ref SendBuffer, ref iPacketPosition);
                 }
-                for (; i < 4; i++ )
+                for (; i < cReceiver.MAX_RECEIVERSETTINGS; i++ )
                     StringToPacket("", ref SendBuffer, ref iPacketPosition);
             }
             catch {
@@ -515,7 +515,7 @@ namespace NimbusWS
                 // ones are not written.
                 if (Profile.Conditions != null)
                 {
-                    for (; x < 6 && x < Profile.Conditions.GetLength(0); x++)
+                    for (; x < cProfile.MAX_CONDITIONS && x < Profile.Conditions.GetLength(0); x++)
                     {
                         if (Profile.Conditions[x] != null)
                             StringToPacket(Profile.Conditions[x], ref SendBuffer, ref iPacketPosition);
@@ -523,7 +523,7 @@ namespace NimbusWS
                             StringToPacket("*", ref SendBuffer, ref iPacketPosition);                        
                     }                                                       
                 }
-                for (; x < 6; x++)
+                for (; x < cProfile.MAX_CONDITIONS; x++)
                     StringToPacket("*", ref SendBuffer, ref iPacketPosition);
                                              
 
@@ -545,16 +545,16 @@ namespace NimbusWS
 
                 Int16ToPacket(Profile.ScanSpecificSystems == true ? -1 : 0, ref SendBuffer, ref iPacketPosition);
 
-                bool[] arrBools = new bool[64];
+                bool[] arrBools = new bool[cProfile.MAX_SYSTEMTYPES];
 
                 // Out-of-range system numbers are dropped, since only 64 flag slots exist on the
                 // wire.
                 foreach (Int32 Temp in Profile.System)
                 {
-                    if (Temp >= 0 && Temp < 64)
+                    if (Temp >= 0 && Temp < cProfile.MAX_SYSTEMTYPES)
                         arrBools[Temp] = true;
                 }
-                for (x = 0; x < 64; x++)
+                for (x = 0; x < cProfile.MAX_SYSTEMTYPES; x++)
                     Int16ToPacket(arrBools[x] == true ? -1 : 0, ref SendBuffer, ref iPacketPosition);
 
                 Int16ToPacket(Profile.OffDutyAlarmBehaviour, ref SendBuffer, ref iPacketPosition);
@@ -562,7 +562,7 @@ namespace NimbusWS
                 DateTimeToPacket(Profile.FileDateTimeStamp, ref SendBuffer, ref iPacketPosition);
 
                 // Schema
-                byte[] Schedule = new byte[20480];
+                byte[] Schedule = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
                 Int32 dataLeft = 0;
                 Int32 Num = 0;
             
@@ -609,7 +609,7 @@ namespace NimbusWS
 
                 // Pads to 23 records in total so the reader, which always loops 23 times, stays
                 // aligned; padded records have no periods.
-                for (; x < 23; x++)
+                for (; x < TcpSocketClient.MAX_SPECIALDAYS_INCL_WEEKDAYS; x++)
                 {
                     Int16ToPacket(x < 7 ? -1 : 0, ref Schedule, ref dataLeft);
                     Int16ToPacket(0, ref Schedule, ref dataLeft);
