@@ -161,8 +161,7 @@ namespace NimbusWS
         {
             lock (Global.EventLogger)
             {
-                List<string> EventList = new List<string>(Global.EventLogger);
-                return EventList;
+                return new List<string>(Global.EventLogger);
             }
         }
 
@@ -180,6 +179,7 @@ namespace NimbusWS
                 {
                     return Global.Receivers.Count;
                 }
+                else
                 {
                     return -1;
                 }
@@ -258,8 +258,7 @@ namespace NimbusWS
         {
             lock (Global.Receivers)
             {
-                List<cReceiver> Receivers = new List<cReceiver>(Global.Receivers);
-                return Receivers;
+                return new List<cReceiver>(Global.Receivers);
             }
         }
 
@@ -538,8 +537,7 @@ namespace NimbusWS
         {
             lock (Global.Profiles)
             {
-                List<cProfile> Profiles = new List<cProfile>(Global.Profiles);
-                return Profiles;
+                return new List<cProfile>(Global.Profiles);
             }
         }
         // Find profile by handle or name
@@ -813,8 +811,7 @@ namespace NimbusWS
         {
             lock (Global.ReceiverTypes)
             {
-                List<cReceiverType> ReceiverTypes = new List<cReceiverType>(Global.ReceiverTypes);
-                return ReceiverTypes;
+                return new List<cReceiverType>(Global.ReceiverTypes);
             }
         }
 
@@ -894,8 +891,7 @@ namespace NimbusWS
         {
             lock (Global.SCADASystems)
             {
-                List<cSCADASystem> SCADASystems = new List<cSCADASystem>(Global.SCADASystems);
-                return SCADASystems;
+                return new List<cSCADASystem>(Global.SCADASystems);
             }
         }
 
@@ -921,7 +917,7 @@ namespace NimbusWS
                 // Number of receivers
                 TCPHelper.Int16ToPacket(1, ref Packet, ref PacketPtr);
                 // Destination server
-                TCPHelper.Int32ToPacket((Int32)DestinationServer, ref Packet, ref PacketPtr);
+                TCPHelper.Int32ToPacket(DestinationServer, ref Packet, ref PacketPtr);
                 // Receiver settings
                 TCPHelper.Int32ToPacket(Receiver.Handle, ref Packet, ref PacketPtr);
                 TCPHelper.StringToPacket(Receiver.ReceiverName, ref Packet, ref PacketPtr);
@@ -1085,7 +1081,7 @@ namespace NimbusWS
                 TCPHelper.StringToPacket(Section, ref Packet, ref PacketPtr);
                 TCPHelper.StringToPacket(Parameter, ref Packet, ref PacketPtr);
                 TCPHelper.StringToPacket(Default, ref Packet, ref PacketPtr);
-                TCPHelper.Int32ToPacket((Int32)DestinationServer, ref Packet, ref PacketPtr);
+                TCPHelper.Int32ToPacket(DestinationServer, ref Packet, ref PacketPtr);
                 if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_INIPARAMETER_REQUEST_ONE, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_INIPARAMETER_REQUEST_ONE))
                 {
                     if (Section.Equals(Global.IniParameterSection, StringComparison.OrdinalIgnoreCase) && Parameter.Equals(Global.IniParameterObject, StringComparison.OrdinalIgnoreCase))
@@ -1121,8 +1117,8 @@ namespace NimbusWS
                 if (Global.NimbusConnection.WaitForConnectionAttempt())
                 {
                     // Build packet
-                    TCPHelper.Int32ToPacket((Int32)ApplicationIndex, ref Packet, ref PacketPtr);
-                    TCPHelper.Int32ToPacket((Int32)DestinationServer, ref Packet, ref PacketPtr);
+                    TCPHelper.Int32ToPacket(ApplicationIndex, ref Packet, ref PacketPtr);
+                    TCPHelper.Int32ToPacket(DestinationServer, ref Packet, ref PacketPtr);
                     if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_GETRUNNINGAPPS, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_GETRUNNINGAPPS))
                     {
                         return Global.RunningApps[ApplicationIndex];
@@ -1153,8 +1149,8 @@ namespace NimbusWS
             if (Global.NimbusConnection.WaitForConnectionAttempt())
             {
                 // Build packet
-                TCPHelper.Int32ToPacket((Int32)(-1), ref Packet, ref PacketPtr);
-                TCPHelper.Int32ToPacket((Int32)DestinationServer, ref Packet, ref PacketPtr);
+                TCPHelper.Int32ToPacket(-1, ref Packet, ref PacketPtr);
+                TCPHelper.Int32ToPacket(DestinationServer, ref Packet, ref PacketPtr);
                 if (Global.NimbusConnection.SendToNimbusAndWaitForResponse(TcpSocketClient.NETWORK_ACTIVEX_GETRUNNINGAPPS, Packet, PacketPtr, TcpSocketClient.NETWORK_ACTIVEX_GETRUNNINGAPPS))
                 {
                     return Global.RunningApps;

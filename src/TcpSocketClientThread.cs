@@ -318,9 +318,7 @@ namespace NimbusWS
                         }
                     }
                 }
-#pragma warning disable 168
-                catch (Exception e)
-#pragma warning restore 168
+                catch
                 {
                 }
 
@@ -376,7 +374,7 @@ namespace NimbusWS
             string sProfileName;
 
             int iReceiverTypeCount, iReceiverHandle;
-            string sDummy, sReceiverName;
+            string sReceiverName;
 
             int iReceiverCount;
 
@@ -516,7 +514,7 @@ namespace NimbusWS
                                     // This field and the three unnamed strings below are read to
                                     // keep iPos aligned with the following record. Their values
                                     // are discarded.
-                                    sDummy = TCPHelper.PacketToString(ref inBuffer, ref iPos);
+                                    TCPHelper.PacketToString(ref inBuffer, ref iPos);
                                     receiverType.Algorithm = TCPHelper.PacketToString(ref inBuffer, ref iPos);
                                     receiverType.Limit = TCPHelper.PacketToInt16(ref inBuffer, ref iPos);
                                     receiverType.SettingFileName = TCPHelper.PacketToString(ref inBuffer, ref iPos);
