@@ -332,7 +332,7 @@ namespace NimbusWS
             System.Buffer.BlockCopy(inBuffer, iPacketPosition, Schedule, 0, Schedule.GetLength(0));            
             iPacketPosition += Schedule.GetLength(0);
 
-            Int32 dataLeft = 0;
+            Int32 iSchedulePosition = 0;
 
             Profile.DaySchedule = new List<cDaySchedule>();
 
@@ -342,9 +342,9 @@ namespace NimbusWS
 
                 // Of the 23 day records only the first 9 are kept; the in-use flag is read as sent,
                 // so records 0-6, which the writer always marks in use, read back in use.
-                NewSchedule.InUse = (PacketToInt16(ref Schedule, ref dataLeft) != 0 ? true : false);
-                NewSchedule.Grouped = (PacketToInt16(ref Schedule, ref dataLeft) == 0 ? false : true);
-                Int32 periods = PacketToInt16(ref Schedule, ref dataLeft);
+                NewSchedule.InUse = (PacketToInt16(ref Schedule, ref iSchedulePosition) != 0 ? true : false);
+                NewSchedule.Grouped = (PacketToInt16(ref Schedule, ref iSchedulePosition) == 0 ? false : true);
+                Int32 periods = PacketToInt16(ref Schedule, ref iSchedulePosition);
 
                 NewSchedule.Periods = new List<cOnOff>();
                                 
@@ -352,21 +352,21 @@ namespace NimbusWS
                 {
                     cOnOff NewPeriod = new cOnOff();
 
-                    NewPeriod.StartTime = PacketToInt16(ref Schedule, ref dataLeft);
-                    NewPeriod.StopTime = PacketToInt16(ref Schedule, ref dataLeft);
+                    NewPeriod.StartTime = PacketToInt16(ref Schedule, ref iSchedulePosition);
+                    NewPeriod.StopTime = PacketToInt16(ref Schedule, ref iSchedulePosition);
                     NewSchedule.Periods.Add(NewPeriod);
                 }
                 // Skips the per-record running index the writer emits after the periods; it
                 // carries no data for the reader but must be consumed to stay aligned.
-                PacketToInt16(ref Schedule, ref dataLeft);
+                PacketToInt16(ref Schedule, ref iSchedulePosition);
 
                 if (i < 9)
                     Profile.DaySchedule.Add(NewSchedule);
             }
 
             // UseCalendar sits inside the schedule block, after all 23 day records, so it is read
-            // from Schedule with dataLeft rather than from inBuffer.
-            Profile.UseCalendar = (PacketToInt16(ref Schedule, ref dataLeft) == 0 ? false : true);            
+            // from Schedule with iSchedulePosition rather than from inBuffer.
+            Profile.UseCalendar = (PacketToInt16(ref Schedule, ref iSchedulePosition) == 0 ? false : true);            
             // End Schema
         }
 
@@ -549,10 +549,10 @@ namespace NimbusWS
 
                 // Out-of-range system numbers are dropped, since only 64 flag slots exist on the
                 // wire.
-                foreach (Int32 Temp in Profile.System)
+                foreach (Int32 iSystem in Profile.System)
                 {
-                    if (Temp >= 0 && Temp < cProfile.MAX_SYSTEMTYPES)
-                        arrBools[Temp] = true;
+                    if (iSystem >= 0 && iSystem < cProfile.MAX_SYSTEMTYPES)
+                        arrBools[iSystem] = true;
                 }
                 for (x = 0; x < cProfile.MAX_SYSTEMTYPES; x++)
                     Int16ToPacket(arrBools[x] == true ? -1 : 0, ref SendBuffer, ref iPacketPosition);
@@ -563,8 +563,8 @@ namespace NimbusWS
 
                 // Schema
                 byte[] Schedule = new byte[TcpSocketClient.MAX_ACTIVEX_PACKET_LENGTH];
-                Int32 dataLeft = 0;
-                Int32 Num = 0;
+                Int32 iSchedulePosition = 0;
+                Int32 iRunningIndex = 0;
             
                 for (x = 0; x < 9 && x < Profile.DaySchedule.Count; x++)
                 {
@@ -572,9 +572,9 @@ namespace NimbusWS
 
                     // Records 0-6 are always written as in use; only records 7 and up carry the
                     // profile's own InUse value.
-                    Int16ToPacket(((!Item.InUse) && (x >= 7)) ? 0 : -1, ref Schedule, ref dataLeft);
-                    Int16ToPacket(Item.Grouped == true ? -1 : 0, ref Schedule, ref dataLeft);
-                    Int16ToPacket(Item.Periods.Count, ref Schedule, ref dataLeft);
+                    Int16ToPacket(((!Item.InUse) && (x >= 7)) ? 0 : -1, ref Schedule, ref iSchedulePosition);
+                    Int16ToPacket(Item.Grouped == true ? -1 : 0, ref Schedule, ref iSchedulePosition);
+                    Int16ToPacket(Item.Periods.Count, ref Schedule, ref iSchedulePosition);
 
                     foreach(cOnOff Period in Item.Periods)
                     {
@@ -593,41 +593,41 @@ namespace NimbusWS
                             start = temp;
                         }
 
-                        Int16ToPacket(start, ref Schedule, ref dataLeft);
-                        Int16ToPacket(stop, ref Schedule, ref dataLeft);       
+                        Int16ToPacket(start, ref Schedule, ref iSchedulePosition);
+                        Int16ToPacket(stop, ref Schedule, ref iSchedulePosition);       
                     }
 
                     // Running index: counts records 0-6 plus every later record in use, so the
                     // index written is the number of such records before this one. Example:
                     // records 0-6 get 0..6; if record 7 is in use it gets 7 and record 8 gets 8,
                     // otherwise record 8 also gets 7.
-                    Int16ToPacket(Num, ref Schedule, ref dataLeft);
+                    Int16ToPacket(iRunningIndex, ref Schedule, ref iSchedulePosition);
 
                     if (Item.InUse || (x < 7))
-                        Num++;                                        
+                        iRunningIndex++;                                        
                 }
 
                 // Pads to 23 records in total so the reader, which always loops 23 times, stays
                 // aligned; padded records have no periods.
                 for (; x < TcpSocketClient.MAX_SPECIALDAYS_INCL_WEEKDAYS; x++)
                 {
-                    Int16ToPacket(x < 7 ? -1 : 0, ref Schedule, ref dataLeft);
-                    Int16ToPacket(0, ref Schedule, ref dataLeft);
-                    Int16ToPacket(0, ref Schedule, ref dataLeft);
-                    Int16ToPacket(Num, ref Schedule, ref dataLeft);
+                    Int16ToPacket(x < 7 ? -1 : 0, ref Schedule, ref iSchedulePosition);
+                    Int16ToPacket(0, ref Schedule, ref iSchedulePosition);
+                    Int16ToPacket(0, ref Schedule, ref iSchedulePosition);
+                    Int16ToPacket(iRunningIndex, ref Schedule, ref iSchedulePosition);
 
                     if (x < 7)
-                        Num++;        
+                        iRunningIndex++;        
                 }
 
-                Int16ToPacket(Profile.UseCalendar == true ? -1 : 0, ref Schedule, ref dataLeft);
+                Int16ToPacket(Profile.UseCalendar == true ? -1 : 0, ref Schedule, ref iSchedulePosition);
             
                 // The block length must fit in 16 bits since the reader takes it as a signed
                 // Int16.
-                Int16ToPacket(dataLeft, ref SendBuffer, ref iPacketPosition);
+                Int16ToPacket(iSchedulePosition, ref SendBuffer, ref iPacketPosition);
 
-                System.Buffer.BlockCopy(Schedule, 0, SendBuffer, iPacketPosition, dataLeft);
-                iPacketPosition += dataLeft;
+                System.Buffer.BlockCopy(Schedule, 0, SendBuffer, iPacketPosition, iSchedulePosition);
+                iPacketPosition += iSchedulePosition;
             }
             catch {
                 return false; 

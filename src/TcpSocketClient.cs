@@ -97,10 +97,10 @@ namespace NimbusWS
 				{
 					// Only the first IPv4 result is kept; a name that resolves only to IPv6 leaves
 					// the address null.
-					IPAddress [] ti=Dns.GetHostAddresses(sAddresses[0].Trim());
-					for(int iTest=0;iTest<ti.Length;iTest++)
+					IPAddress [] ipAddresses=Dns.GetHostAddresses(sAddresses[0].Trim());
+					for(int iTest=0;iTest<ipAddresses.Length;iTest++)
 					{
-						IPAddress testAddress=ti[iTest];
+						IPAddress testAddress=ipAddresses[iTest];
 						if (testAddress.AddressFamily==System.Net.Sockets.AddressFamily.InterNetwork) // choose IPv4 (not IPv6)
 						{
 							PrimaryServerAddress=testAddress;
@@ -115,10 +115,10 @@ namespace NimbusWS
 					// primary server is still used, without a secondary.
 					try
 					{
-						IPAddress [] ti=Dns.GetHostAddresses(sAddresses[1].Trim());
-						for(int iTest=0;iTest<ti.Length;iTest++)
+						IPAddress [] ipAddresses=Dns.GetHostAddresses(sAddresses[1].Trim());
+						for(int iTest=0;iTest<ipAddresses.Length;iTest++)
 						{
-							IPAddress testAddress=ti[iTest];
+							IPAddress testAddress=ipAddresses[iTest];
 							if (testAddress.AddressFamily==System.Net.Sockets.AddressFamily.InterNetwork) // choose IPv4 (not IPv6)
 							{
 								SecondaryServerAddress=testAddress;
